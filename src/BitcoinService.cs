@@ -37,7 +37,7 @@ namespace TalreDor
             var derived = master.Derive(walletPurpose);
             // The address and the secret are encoded for Network.Main, so a test-network wallet
             // cannot use them.
-            var address = derived.PrivateKey.PubKey.GetAddress(Network.Main);
+            var address = derived.PrivateKey.PubKey.GetAddress(ScriptPubKeyType.Legacy, Network.Main);
             return (derived.PrivateKey.GetBitcoinSecret(Network.Main).ToString(), address.ToString());
         }
 

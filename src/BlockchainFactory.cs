@@ -17,9 +17,8 @@ namespace TalreDor
             switch (chainType)
             {
                 case "BTC": return new BitcoinService();
-                // The url argument is not passed on, so ETH always uses the default node address
-                // set in Instance.
-                case "ETH": return EtherService.Instance();
+                // Without a url, ETH uses the default node address set in Instance.
+                case "ETH": return EtherService.Instance(url);
                 case "TRX": return new TronService();
                 default:
                     throw new Exception("错误");

@@ -31,6 +31,6 @@ namespace TalreDor
         /// <param name="value"></param>
         /// <param name="contractAddress"></param>
         /// <returns></returns>
-        Task<(int code, string message)> Transfer(string fromPrivateKey, string toAddress, decimal value, string contractAddress = null);
+        Task<(int code, string msgOrHash)> Transfer(string fromPrivateKey, string toAddress, decimal value, string contractAddress = null);
     }
 }

@@ -259,7 +259,7 @@ namespace TalreDor
             throw new NotSupportedException();
         }
 
-        public Task<(int code, string message)> Transfer(string fromPrivateKey, string toAddress, decimal value, string contractAddress = null)
+        public Task<(int code, string msgOrHash)> Transfer(string fromPrivateKey, string toAddress, decimal value, string contractAddress = null)
         {
             throw new NotSupportedException();
         }
