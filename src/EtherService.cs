@@ -37,6 +37,8 @@ namespace TalreDor
         public static string BSCNodeUrl = "https://bsc-dataseed.binance.org";
 
         public static string HECONodeUrl = "https://http-mainnet-node.huobichain.com";
+
+        public static string GasTrackerUrl = "https://api-cn.etherscan.com/api?module=gastracker&action=gasoracle&apikey=YOUR_ETHERSCAN_API_KEY";
         public int ChainId { get; set; }
 
         /// <summary>
@@ -263,7 +265,7 @@ namespace TalreDor
                 try
                 {
                     var lpfeeHandler = Web3.Eth.GetContractQueryHandler<LiquidityFeeOfFunction>();
-                    var costOfFeeWei = await lpfeeHandler.QueryAsync<decimal>(contractAddress);
+                    var costOfFeeWei = (decimal)await lpfeeHandler.QueryAsync<BigInteger>(contractAddress);
                     res = costOfFeeWei;
                 }
                 catch (Exception)
@@ -396,7 +398,7 @@ namespace TalreDor
         public decimal GetGasPriceGwei()
         {
             var client = new HttpClient();
-            var url = "https://api-cn.etherscan.com/api?module=gastracker&action=gasoracle&apikey=YOUR_ETHERSCAN_API_KEY";
+            var url = GasTrackerUrl;
             // This call blocks on .Result, and any missing "result" or "FastGasPrice" field
             // throws.
             var jsonObj = JsonConvert.DeserializeObject<JObject>(client.GetStringAsync(url).Result);

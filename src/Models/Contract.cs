@@ -65,11 +65,11 @@ namespace TalreDor.Models
     public class OwnerOfFunction : FunctionMessage
     { }
 
-    [Function("swapAndLiquifyEnabled ", "bool")]
+    [Function("swapAndLiquifyEnabled", "bool")]
     public class CanSellOfFunction : FunctionMessage
     { }
 
-    [Function("_liquidityFee  ", "uint256")]
+    [Function("_liquidityFee", "uint256")]
     public class LiquidityFeeOfFunction : FunctionMessage
     { }
 
