@@ -14,7 +14,7 @@ namespace TalreDor.Tests
         {
             Assert.IsType<BitcoinService>(BlockchainFactory.GetService("BTC"));
             Assert.IsType<EtherService>(BlockchainFactory.GetService("ETH", "http://127.0.0.1:1"));
-            TronService.NodeUrl = "http://127.0.0.1:1";
+            TronService.NodeUrl ??= "http://127.0.0.1:1";
             Assert.IsType<TronService>(BlockchainFactory.GetService("TRX"));
             Assert.Throws<Exception>(() => BlockchainFactory.GetService("btc"));
             Assert.Throws<Exception>(() => BlockchainFactory.GetService("DOGE"));
@@ -53,7 +53,7 @@ namespace TalreDor.Tests
             Assert.Equal(new Account(key).Address.ToLower(), erc);
             Assert.Equal(address, TronService.GetERCToTRCAddress(erc));
 
-            TronService.NodeUrl = "http://127.0.0.1:1";
+            TronService.NodeUrl ??= "http://127.0.0.1:1";
             var g = new TronService().GenerateAddress();
             Assert.Equal(TronService.GetERCToTRCAddress(TronService.GetERCAddress(g.privateKey)), g.address);
             Assert.StartsWith("T", g.address);
