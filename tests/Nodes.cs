@@ -107,12 +107,15 @@ namespace TalreDor.Tests
             return reply["result"];
         }
 
-        /// <summary>Deploys tests/TestToken.sol from account 0, which then holds all of it.</summary>
-        public string DeployToken()
+        /// <summary>Sends a transaction from one of the node's own accounts and gives its receipt.</summary>
+        public JToken Send(int from, string to, string data)
         {
-            var hash = Rpc("eth_sendTransaction", new { from = Account(0).address, data = tokenCode, gas = "0x300000" });
-            return (string)Rpc("eth_getTransactionReceipt", hash)["contractAddress"];
+            var hash = Rpc("eth_sendTransaction", new { from = Account(from).address, to, data, gas = "0x300000" });
+            return Rpc("eth_getTransactionReceipt", hash);
         }
+
+        /// <summary>Deploys tests/TestToken.sol from account 0, which then holds all of it.</summary>
+        public string DeployToken() => (string)Send(0, null, tokenCode)["contractAddress"];
 
         public void Dispose()
         {
