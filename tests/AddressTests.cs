@@ -7,7 +7,7 @@ namespace TalreDor.Tests
 {
     public class AddressTests
     {
-        const string M = "abandon abandon abandon abandon abandon abandon abandon abandon abandon abandon abandon about";
+        const string M = EthereumNode.M;
 
         [Fact]
         public void FactoryPicksServiceByExactChainName()
