@@ -18,12 +18,12 @@ namespace TalreDor
         /// <returns></returns>
         public static (string privateKey, string publicKey, string address) GenerateAddress()
         {
-            // The key pair comes from the Ethereum signer, so the returned address is in Ethereum
-            // account format, not a Bitcoin address.
+            // The key pair comes from the Ethereum signer; the address is the Bitcoin legacy address
+            // of its public key, on Network.Main like GetAddress.
             var ECKey = EthECKey.GenerateKey();
             var PublicKey = ECKey.GetPubKey().ToHex();
             var privateKey = ECKey.GetPrivateKeyAsBytes().ToHex();
-            var addr = new Account(privateKey).Address;
+            var addr = new PubKey(ECKey.GetPubKey()).GetAddress(ScriptPubKeyType.Legacy, Network.Main).ToString();
             return (privateKey, PublicKey, addr);
         }
 

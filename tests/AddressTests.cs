@@ -1,5 +1,6 @@
 using System;
 using Nethereum.Web3.Accounts;
+using NBitcoin;
 using NBitcoin.DataEncoders;
 using Xunit;
 
@@ -21,10 +22,12 @@ namespace TalreDor.Tests
         }
 
         [Fact]
-        public void BitcoinGenerateAddressGivesNewKeyAndItsAccount()
+        public void BitcoinGenerateAddressGivesNewKeyAndItsAddress()
         {
             var a = BitcoinService.GenerateAddress();
-            Assert.Equal(new Account(a.privateKey).Address, a.address);
+            var key = new Key(Convert.FromHexString(a.privateKey), -1, false);
+            Assert.Equal(key.PubKey.ToHex(), a.publicKey);
+            Assert.Equal(key.PubKey.GetAddress(ScriptPubKeyType.Legacy, Network.Main).ToString(), a.address);
             Assert.NotEqual(a.privateKey, BitcoinService.GenerateAddress().privateKey);
         }
 
