@@ -371,8 +371,7 @@ namespace TalreDor
         public async Task<decimal> EstimateGasAsync(string fromPrivateKey, string to, decimal amount, string contractAddress = null)
         {
             var account = new Account(fromPrivateKey);
-            // The estimate always goes to the BSC node, whatever chain this instance uses.
-            Web3 web = new Web3(account, BSCNodeUrl);
+            Web3 web = new Web3(account, Web3.Client);
             HexBigInteger hexBig = new HexBigInteger(0);
             if (string.IsNullOrEmpty(contractAddress))
             {
@@ -384,9 +383,7 @@ namespace TalreDor
                 hexBig = await transferHandler.EstimateGasAsync(contractAddress, new TransferFunction()
                 {
                     To = to,
-                    TokenAmount = Web3.Convert.ToWei(amount, 6),
-                    GasPrice = 50000000000000,
-                    Gas = 90000,
+                    TokenAmount = Web3.Convert.ToWei(amount, await GetDecimals(contractAddress)),
                 });
             }
             return (decimal)hexBig.Value;
@@ -419,8 +416,7 @@ namespace TalreDor
                 // the transaction is rejected.
                 Account account = new Account(fromPrivateKey,ChainId);
 
-                // The transfer always goes to ETHNodeUrl, even on a BSC or HECO instance.
-                var web = new Web3(account, ETHNodeUrl);
+                var web = new Web3(account, Web3.Client);
 
 
 
@@ -454,7 +450,7 @@ namespace TalreDor
             {
                 Account account = new Account(fromPrivateKey,ChainId);
 
-                var web = new Web3(account, ETHNodeUrl);//包含了 id 签名
+                var web = new Web3(account, Web3.Client);//包含了 id 签名
 
                 var transferHandler = web.Eth.GetContractTransactionHandler<TransferFunction>();
 

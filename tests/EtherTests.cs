@@ -66,6 +66,20 @@ namespace TalreDor.Tests
             var refused = await service.Transfer(EthereumNode.Account(2).key, to, 5000m);
             Assert.Equal(-1, refused.code);
             Assert.Contains("insufficient funds", refused.msgOrHash);
+
+            // An instance sends and estimates on its own node, not on the default ones.
+            EtherService.ETHNodeUrl = EtherService.BSCNodeUrl = "http://127.0.0.1:1";
+            try
+            {
+                IBlockchainService own = EtherService.Instance(node.Url);
+                Assert.Equal(0, (await own.Transfer(EthereumNode.Account(1).key, to, 1m)).code);
+                Assert.Equal(0, (await own.Transfer(EthereumNode.Account(0).key, to, 1m, token)).code);
+            }
+            finally
+            {
+                EtherService.ETHNodeUrl = EtherService.BSCNodeUrl = node.Url;
+            }
+            Assert.Equal(8.25m, await service.GetBalance(to, token));
         }
 
         [Fact]
@@ -82,6 +96,15 @@ namespace TalreDor.Tests
             Assert.Equal(21000m, estimateCoin);
             var estimateToken = await eth.EstimateGasAsync(from.key, to, 1m, token);
             Assert.InRange(estimateToken, 30000m, 90000m);
+            // The estimate is for the amount really sent: here a token with 2 decimals (storage slot 2
+            // packs decimals and swapAndLiquifyEnabled) and a holder with little coin.
+            var cents = node.DeployToken();
+            node.Rpc("evm_setAccountStorageAt", cents, "0x" + "2".PadLeft(64, '0'), "0x" + "0102".PadLeft(64, '0'));
+            var holder = EtherService.GenerateAddress();
+            await eth.Transfer(from.key, holder.address, 0.01m, null, null, null);
+            await eth.Transfer(from.key, holder.address, 5m, cents, null, null);
+            Assert.Equal(0, (await eth.Transfer(holder.privateKey, to, 5m, cents, null, null)).code);
+            Assert.Equal(5m, await eth.GetBalance(to, cents));
 
             var sent = await eth.Transfer(from.key, to, 3m, token, 3m, estimateToken);
             Assert.Equal(0, sent.code);
