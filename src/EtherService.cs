@@ -125,14 +125,18 @@ namespace TalreDor
             List<string> black = new List<string> { "0xbb4cdb9cbd36b01bd1cbaebf2de08d9173bc095c", "0x55d398326f99059ff775485246999027b3197955", "0x2170ed0880ac9a755fd29b2688956bd959f933f8", "0x0e09fabb73bd3ade0a17ecc321fd13a19e81ce82" };
             foreach (var log in filterLogs)
             {
-                // The first indexed topic is a 32-byte word that holds a 20-byte address;
-                // replacing the 24 leading zero characters after 0x leaves the plain address.
-                String address = log.Topics[1].ToString().Replace("0x000000000000000000000000", "0x");
-                // The comparison is case-sensitive, so the exclusion list only matches addresses
-                // written in the same lower case.
-                if (!black.Contains(address))
+                // The two indexed topics are the pair's tokens, each a 32-byte word that holds a
+                // 20-byte address; replacing the 24 leading zero characters after 0x leaves the plain
+                // address. The new token may be either of them.
+                foreach (var topic in new[] { log.Topics[1], log.Topics[2] })
                 {
-                    contracts.Add(address);
+                    String address = topic.ToString().Replace("0x000000000000000000000000", "0x");
+                    // The comparison is case-sensitive, so the exclusion list only matches addresses
+                    // written in the same lower case.
+                    if (!black.Contains(address))
+                    {
+                        contracts.Add(address);
+                    }
                 }
             }
             //交易数量达到下限 且 代币持有钱包数量达到下限
@@ -173,7 +177,7 @@ namespace TalreDor
                 var transfers= transferEventLogs.Where(c => c.Log.Address.ToLower() == item.ToLower());
  
                     //计算通证数量和持有地址数量
-                    var ps = transfers.Select(c => c.Event.From).Distinct().Count();
+                    var ps = transfers.Select(c => c.Event.To).Distinct().Count();
                     if (transfers.Count() >= Tran && ps >= Peo)
                     {
                         res.Add(item);

@@ -21,16 +21,16 @@ namespace TalreDor.Tests
         [Fact]
         public async Task ListenNewPoolKeepsActiveTokens()
         {
-            // The factory's code emits, for each call, a log whose first indexed topic is the
-            // 32-byte word it is called with: CALLDATALOAD 0, PUSH32 topic0, LOG2 with no data.
-            node.Rpc("evm_setAccountCode", Factory, "0x6000357f" + PairCreated + "60006000a200");
+            // The factory's code emits, for each call, a log whose two indexed tokens are the two
+            // 32-byte words it is called with: CALLDATALOAD 32 and 0, PUSH32 topic0, LOG3 with no data.
+            node.Rpc("evm_setAccountCode", Factory, "0x6020356000357f" + PairCreated + "60006000a300");
             node.Rpc("evm_mine", new { blocks = EtherService.NUmber });
             var active = node.DeployToken();
             var quiet = node.DeployToken();
-            foreach (var token in new[] { active, quiet, "0xbb4cdb9cbd36b01bd1cbaebf2de08d9173bc095c" })
-            {
-                node.Send(0, Factory, "0x" + Word(token));
-            }
+            // The new token may be either of the pair's two tokens.
+            var wbnb = "0xbb4cdb9cbd36b01bd1cbaebf2de08d9173bc095c";
+            node.Send(0, Factory, "0x" + Word(wbnb) + Word(active));
+            node.Send(0, Factory, "0x" + Word(quiet) + Word(wbnb));
             for (var i = 1; i <= 15; i++)
             {
                 TransferToken(active, 0, i, 10);
