@@ -1,7 +1,6 @@
 using TalreDor.Models;
 using Nethereum.Hex.HexConvertors.Extensions;
 using Nethereum.Signer;
-using Nethereum.Web3.Accounts;
 using NBitcoin;
 using System;
 using System.Threading.Tasks;
