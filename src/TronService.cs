@@ -144,8 +144,8 @@ namespace TalreDor
             var buffer = ("0x41" + ethAddress.RemoveHexPrefix()).HexToByteArray();
             // Checksum is the first 4 bytes of a double SHA-256, giving 25 bytes in total to
             // encode.
-            var num = SHA256(SHA256(buffer)).Take(4).ToArray();
-            return Encode(buffer.Concat(num).ToArray());
+            var checksum = SHA256(SHA256(buffer)).Take(4).ToArray();
+            return Encode(buffer.Concat(checksum).ToArray());
         }
 
         /// <summary>
@@ -153,17 +153,16 @@ namespace TalreDor
         /// </summary>
         private static byte Divmod58(byte[] number, int startAt)
         {
-            var num = 0;
+            var remainder = 0;
             for (var i = startAt; i < number.Length; i++)
             {
-                var num2 = number[i] & 255;
                 // Carry times 256 plus the next byte; this stays below 58 * 256, so an int cannot
                 // overflow.
-                var num3 = num * 256 + num2;
-                number[i] = (byte)(num3 / 58);
-                num = num3 % 58;
+                var dividend = remainder * 256 + number[i];
+                number[i] = (byte)(dividend / 58);
+                remainder = dividend % 58;
             }
-            return (byte)num;
+            return (byte)remainder;
         }
 
         /// <summary>
@@ -171,23 +170,22 @@ namespace TalreDor
         /// </summary>
         private static byte Divmod256(byte[] number58, int startAt)
         {
-            var num = 0;
+            var remainder = 0;
             for (var i = startAt; i < number58.Length; i++)
             {
-                var num2 = number58[i] & 255;
-                var num3 = num * 58 + num2;
-                number58[i] = (byte)(num3 / 256);
-                num = num3 % 256;
+                var dividend = remainder * 58 + number58[i];
+                number58[i] = (byte)(dividend / 256);
+                remainder = dividend % 256;
             }
-            return (byte)num;
+            return (byte)remainder;
         }
 
         private static byte[] CopyOfRange(byte[] source, int from, int to)
         {
             // Returns bytes from 'from' up to but not including 'to'.
-            var array = new byte[to - from];
-            System.Array.Copy(source, from, array, 0, array.Length);
-            return array;
+            var range = new byte[to - from];
+            Array.Copy(source, from, range, 0, range.Length);
+            return range;
         }
 
         public static string Encode(byte[] input)
@@ -198,47 +196,47 @@ namespace TalreDor
             }
             // Works on a copy because Divmod58 overwrites the bytes it divides.
             input = CopyOfRange(input, 0, input.Length);
-            var num = 0;
+            var zeroCount = 0;
             // Counts leading zero bytes; each one becomes a leading '1' later.
-            while (num < input.Length && input[num] == 0)
+            while (zeroCount < input.Length && input[zeroCount] == 0)
             {
-                num++;
+                zeroCount++;
             }
             // Twice the input length is more than enough, since each byte needs under 1.4 Base58
             // digits.
-            var array = new byte[input.Length * 2];
-            var num2 = array.Length;
-            var j = num;
+            var digits = new byte[input.Length * 2];
+            var digitStart = digits.Length;
+            var j = zeroCount;
             while (j < input.Length)
             {
-                var b = Divmod58(input, j);
+                var remainder = Divmod58(input, j);
                 // When the top byte reaches zero it is skipped, so the loop ends once the whole
                 // number is zero.
                 if (input[j] == 0)
                 {
                     j++;
                 }
-                array[--num2] = (byte)Alphabet[(int)b];
+                digits[--digitStart] = (byte)Alphabet[remainder];
             }
 
             // Drops '1' digits produced by the division itself, so only real leading zeros are
             // kept.
-            while (num2 < array.Length)
+            while (digitStart < digits.Length)
             {
-                if (array[num2] != (byte)Alphabet[0])
+                if (digits[digitStart] != (byte)Alphabet[0])
                 {
                     break;
                 }
-                num2++;
+                digitStart++;
             }
 
             // Puts one '1' back for each leading zero byte counted earlier.
-            while (--num >= 0)
+            while (--zeroCount >= 0)
             {
-                array[--num2] = (byte)Alphabet[0];
+                digits[--digitStart] = (byte)Alphabet[0];
             }
-            var array2 = CopyOfRange(array, num2, array.Length);
-            return System.Text.Encoding.ASCII.GetString(array2);
+            var encoded = CopyOfRange(digits, digitStart, digits.Length);
+            return Encoding.ASCII.GetString(encoded);
         }
 
         public static byte[] SHA256(byte[] data)
