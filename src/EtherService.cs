@@ -113,12 +113,12 @@ namespace TalreDor
 
             var thisBlockNumber = (await Web3.Eth.Blocks.GetBlockNumber.SendRequestAsync()).Value;
             //开始监听的块
-            BigInteger scanedBlockNumber = thisBlockNumber - NUmber;
+            BigInteger startBlockNumber = thisBlockNumber - NUmber;
 
             await processor.ExecuteAsync(
                 toBlockNumber: thisBlockNumber,
                 cancellationToken: cancellationToken,
-                startAtBlockNumberIfNotProcessed: scanedBlockNumber);
+                startAtBlockNumberIfNotProcessed: startBlockNumber);
 
 
             List<string> contracts = new List<string>();
@@ -140,7 +140,7 @@ namespace TalreDor
                 }
             }
             //交易数量达到下限 且 代币持有钱包数量达到下限
-            contracts = await Passed(contracts.Distinct().ToList(), scanedBlockNumber, thisBlockNumber);
+            contracts = await Passed(contracts.Distinct().ToList(), startBlockNumber, thisBlockNumber);
  
 
             foreach (var item in contracts)
@@ -164,9 +164,9 @@ namespace TalreDor
 
             await Web3.Processing.Logs.CreateProcessorForContracts<TransferEvent>(
                 contractAddresses: contracts.ToArray(),
-                action: (tfr) =>
+                action: (transferLog) =>
                 {
-                    transferEventLogs.Add(tfr);
+                    transferEventLogs.Add(transferLog);
                 }, minimumBlockConfirmations: 12).ExecuteAsync(toBlockNumber: end, startAtBlockNumberIfNotProcessed: start, cancellationToken: new System.Threading.CancellationToken());
 
 
@@ -177,8 +177,8 @@ namespace TalreDor
                 var transfers= transferEventLogs.Where(c => c.Log.Address.ToLower() == item.ToLower());
  
                     //计算通证数量和持有地址数量
-                    var ps = transfers.Select(c => c.Event.To).Distinct().Count();
-                    if (transfers.Count() >= Tran && ps >= Peo)
+                    var holders = transfers.Select(c => c.Event.To).Distinct().Count();
+                    if (transfers.Count() >= Tran && holders >= Peo)
                     {
                         res.Add(item);
                     }
@@ -192,9 +192,8 @@ namespace TalreDor
         /// <returns></returns>
         public static (string privateKey, string address) GenerateAddress()
         {
-            var ECKey = EthECKey.GenerateKey();
-            var PublicKey = ECKey.GetPubKey().ToHex();
-            var privateKey = ECKey.GetPrivateKeyAsBytes().ToHex();
+            var ecKey = EthECKey.GenerateKey();
+            var privateKey = ecKey.GetPrivateKeyAsBytes().ToHex();
             var addr = new Account(privateKey).Address;
             return (privateKey, addr);
         }
@@ -229,9 +228,9 @@ namespace TalreDor
                     var balanceOfFunction = new BalanceOfFunction() { Owner = address };
 
                     var balanceHandler = Web3.Eth.GetContractQueryHandler<BalanceOfFunction>();
-                    var balance_BigInteger = await balanceHandler.QueryAsync<BigInteger>(contractAddress, balanceOfFunction).ConfigureAwait(false);
+                    var tokenBalance = await balanceHandler.QueryAsync<BigInteger>(contractAddress, balanceOfFunction).ConfigureAwait(false);
 
-                    return Web3.Convert.FromWei(balance_BigInteger, decimals);
+                    return Web3.Convert.FromWei(tokenBalance, decimals);
                 }
             }
             catch (Exception e)
@@ -249,9 +248,9 @@ namespace TalreDor
             {
                 try
                 {
-                    var lpfeeHandler = Web3.Eth.GetContractQueryHandler<CanSellOfFunction>();
-                    var canSellofFee = await lpfeeHandler.QueryAsync<bool>(contractAddress);
-                    res = canSellofFee;
+                    var canSellHandler = Web3.Eth.GetContractQueryHandler<CanSellOfFunction>();
+                    var canSell = await canSellHandler.QueryAsync<bool>(contractAddress);
+                    res = canSell;
                 }
                 catch (Exception)
                 {
@@ -268,9 +267,9 @@ namespace TalreDor
             {
                 try
                 {
-                    var lpfeeHandler = Web3.Eth.GetContractQueryHandler<LiquidityFeeOfFunction>();
-                    var costOfFeeWei = (decimal)await lpfeeHandler.QueryAsync<BigInteger>(contractAddress);
-                    res = costOfFeeWei;
+                    var liquidityFeeHandler = Web3.Eth.GetContractQueryHandler<LiquidityFeeOfFunction>();
+                    var liquidityFee = (decimal)await liquidityFeeHandler.QueryAsync<BigInteger>(contractAddress);
+                    res = liquidityFee;
                 }
                 catch (Exception)
                 {
@@ -307,10 +306,10 @@ namespace TalreDor
                 return 18;
             }
             var decimalsHandler = Web3.Eth.GetContractQueryHandler<DecimalsOfFunction>();
-            var decimalsWei = await decimalsHandler.QueryAsync<BigInteger>(contractAddress);
+            var decimals = await decimalsHandler.QueryAsync<BigInteger>(contractAddress);
 
             // The cast throws on values beyond the int range instead of wrapping.
-            return (int)decimalsWei;
+            return (int)decimals;
         }
         public async Task<string> GetSymbol(string contractAddress = null)
         {
@@ -399,10 +398,9 @@ namespace TalreDor
         public decimal GetGasPriceGwei()
         {
             var client = new HttpClient();
-            var url = GasTrackerUrl;
             // This call blocks on .Result, and any missing "result" or "FastGasPrice" field
             // throws.
-            var jsonObj = JsonConvert.DeserializeObject<JObject>(client.GetStringAsync(url).Result);
+            var jsonObj = JsonConvert.DeserializeObject<JObject>(client.GetStringAsync(GasTrackerUrl).Result);
             return jsonObj["result"].Value<decimal>("FastGasPrice");
         }
         /// <summary>
