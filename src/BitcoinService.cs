@@ -19,11 +19,11 @@ namespace TalreDor
         {
             // The key pair comes from the Ethereum signer; the address is the Bitcoin legacy address
             // of its public key, on Network.Main like GetAddress.
-            var ECKey = EthECKey.GenerateKey();
-            var PublicKey = ECKey.GetPubKey().ToHex();
-            var privateKey = ECKey.GetPrivateKeyAsBytes().ToHex();
-            var addr = new PubKey(ECKey.GetPubKey()).GetAddress(ScriptPubKeyType.Legacy, Network.Main).ToString();
-            return (privateKey, PublicKey, addr);
+            var ecKey = EthECKey.GenerateKey();
+            var publicKey = ecKey.GetPubKey().ToHex();
+            var privateKey = ecKey.GetPrivateKeyAsBytes().ToHex();
+            var addr = new PubKey(ecKey.GetPubKey()).GetAddress(ScriptPubKeyType.Legacy, Network.Main).ToString();
+            return (privateKey, publicKey, addr);
         }
 
         public static (string privatekey, string address) GetAddress(string mnemonic, int index = 0)
